@@ -1,0 +1,14 @@
+using PdfTools.Pdf;
+using PdfTools.Pdf2Image;
+using PdfTools.Shell.Oop;
+
+namespace PdfTools.Shell.Commands.Renderer
+{
+    /// <summary>
+    /// Base class for the rendering commands, grouping them under the heading "Rendering Commands".
+    /// </summary>
+    internal class RendererCommands : CommandGroup
+    {
+        public RendererCommands() : base("Rendering Commands") { }
+    }
+}
