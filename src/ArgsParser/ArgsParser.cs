@@ -37,6 +37,11 @@ namespace PdfTools.Shell.ArgsParser
                 || arg == "certify-pkcs11";
         }
 
+        public static bool IsOption(string arg)
+        {
+            return arg.StartsWith("-");
+        }
+
         public static bool IsOutput(string arg)
         {
             // Only output path allowed at the end.

@@ -34,7 +34,7 @@ namespace PdfTools.Shell.Commands
                 sb.AppendLine("          pdf dir/subdir/*.pdf merge : optimize-web out.pdf -upw \"asdf\"");
                 sb.AppendLine("          pdf -verbose input.pdf convert -cl \"PDF/A-2b\" out.pdf");
                 sb.AppendLine();
-                sb.Append(Sdk.Options);
+                sb.Append(ArgsParser.Sdk.Options);
                 sb.AppendLine();
                 sb.Append(Input.Options);
                 sb.AppendLine();
@@ -76,7 +76,7 @@ namespace PdfTools.Shell.Commands
             get
             {
                 return new List<string> {
-$"{Sdk.Usage} {Input.Usage} <command> [: <command>] {Output.Usage}",
+$"{ArgsParser.Sdk.Usage} {Input.Usage} <command> [: <command>] {Output.Usage}",
 "help <command>"
 };
             }
@@ -121,7 +121,7 @@ $"{Sdk.Usage} {Input.Usage} <command> [: <command>] {Output.Usage}",
             }
             
             // Sdk
-            Sdk.Parse(args, state.IsVerbose);
+            ArgsParser.Sdk.Parse(args, state.IsVerbose);
 
             // Input
             Input.Parse(args, state, state.IsVerbose);

@@ -3,7 +3,6 @@ using System.Collections;
 using PdfTools.Geometry.Units;
 using PdfTools.Pdf;
 using PdfTools.Pdf2Image;
-using PdfTools.Shell.Oop;
 
 namespace PdfTools.Shell.Commands.Pdf2Pdf
 {

@@ -7,7 +7,6 @@ using System.Text;
 using CsvHelper;
 using CsvHelper.Configuration.Attributes;
 using PdfTools.Pdf;
-using PdfTools.Pdf.Document;
 using PdfTools.PdfA.Conversion;
 using PdfTools.PdfA.Validation;
 
@@ -280,7 +279,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
                                     csv.WriteField(e.Severity.ToString().Substring(0, 1).ToUpper());
                                     csv.WriteField("Conversion");
                                     csv.WriteField(e.DataPart ?? csvReport.Item1);
-                                    csv.WriteField(e.Message, quote: true);
+                                    csv.WriteField(e.Message, shouldQuote: true);
                                     csv.WriteField(e.Category);
                                     string? context = e.Context;
                                     if (e.PageNo > 0)

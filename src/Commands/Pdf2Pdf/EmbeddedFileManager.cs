@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using PdfTools.Pdf;
-using PdfTools.Pdf.Document;
 using PdfTools.PdfA.Conversion;
 
 namespace PdfTools.Shell.Commands.Pdf2Pdf

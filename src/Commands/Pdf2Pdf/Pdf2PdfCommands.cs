@@ -5,7 +5,6 @@ using System.Text;
 using CsvHelper;
 using CsvHelper.Configuration;
 using PdfTools.Pdf;
-using PdfTools.Pdf.Document;
 using PdfTools.Pdf.Security;
 using PdfTools.PdfA.Conversion;
 using PdfTools.PdfA.Validation;
@@ -33,7 +32,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
                 csv.WriteField("E");
                 csv.WriteField(sender.Item3);
                 csv.WriteField(e.DataPart ?? sender.Item1);
-                csv.WriteField(e.Message, quote: true);
+                csv.WriteField(e.Message, shouldQuote: true);
                 csv.WriteField(e.Category);
                 string? context = e.Context;
                 if (e.PageNo > 0)

@@ -7,7 +7,6 @@ using PdfTools.Geometry.Units;
 using PdfTools.Pdf;
 using PdfTools.Pdf2Image;
 using PdfTools.Pdf2Image.Profiles;
-using PdfTools.Shell.Oop;
 
 namespace PdfTools.Shell.Commands.Renderer
 {

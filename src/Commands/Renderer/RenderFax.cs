@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using PdfTools.Pdf2Image;
 using PdfTools.Pdf2Image.Profiles;
-using PdfTools.Shell.Oop;
 
 namespace PdfTools.Shell.Commands.Renderer
 {

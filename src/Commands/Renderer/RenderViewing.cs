@@ -7,7 +7,6 @@ using PdfTools.Geometry.Units;
 using PdfTools.Pdf;
 using PdfTools.Pdf2Image;
 using PdfTools.Pdf2Image.Profiles;
-using PdfTools.Shell.Oop;
 
 namespace PdfTools.Shell.Commands.Renderer
 {
@@ -179,7 +178,7 @@ namespace PdfTools.Shell.Commands.Renderer
                             throw new System.ArgumentException($"Required max height in pixels parameter <h> is missing.");
                         // int.Parse throws on non-integers. Zero or negative sizes are not
                         // rejected here.
-                        profile.ImageSectionMapping = new RenderPageToMaxImageSize(new Size { Width = int.Parse(val4), Height = int.Parse(val5) });
+                        profile.ImageSectionMapping = new RenderPageToMaxImageSize(new Geometry.Integer.Size { Width = int.Parse(val4), Height = int.Parse(val5) });
                         break;
                     default:
                         throw new System.ArgumentException($"Invalid argument {arg}.");

@@ -1,6 +1,5 @@
 using PdfTools.Pdf;
 using PdfTools.Pdf2Image;
-using PdfTools.Shell.Oop;
 
 namespace PdfTools.Shell.Commands.Renderer
 {
