@@ -192,7 +192,7 @@ namespace PdfTools.Shell
                                 {
                                     pageIndexString = $"{pageIndex}";
                                 }
-                                var curOutPath = Path.Combine(outDir, (Path.GetFileNameWithoutExtension(outPath) + pageIndexString + "." + imageType.ToString().ToLower()));
+                                var curOutPath = Path.Combine(outDir, (Path.GetFileNameWithoutExtension(outPath) + pageIndexString + Path.GetExtension(outPath)));
                                 imgDocs.TryAdd(pageIndex - 1, State.ImageDocument.Create(curOutPath));
                             }
                             state.OutputImages.TryAdd(index, imgDocs);
@@ -213,7 +213,7 @@ namespace PdfTools.Shell
                             // is added, and only when there is more than one PDF.
                             if (pdfCount > 1)
                             {
-                                outPath = Path.Combine(outDir, $"{Path.GetFileNameWithoutExtension(outPath)}{i}.{imageType.ToString().ToLower()}");
+                                outPath = Path.Combine(outDir, $"{Path.GetFileNameWithoutExtension(outPath)}{i}{Path.GetExtension(outPath)}");
                             }
 
                             state.OutputImages.TryAdd(i - 1, new ConcurrentDictionary<int, State.ImageDocument>() { [0] = State.ImageDocument.Create(outPath) });
@@ -244,7 +244,7 @@ namespace PdfTools.Shell
                                 {
                                     pageIndexString = $"{i}_{pageIndex}";
                                 }
-                                var curOutPath = Path.Combine(outDir, (Path.GetFileNameWithoutExtension(outPath) + pageIndexString + "." + imageType.ToString().ToLower()));
+                                var curOutPath = Path.Combine(outDir, (Path.GetFileNameWithoutExtension(outPath) + pageIndexString + Path.GetExtension(outPath)));
                                 imgDocs.TryAdd(pageIndex - 1, State.ImageDocument.Create(curOutPath));
                             }
                             state.OutputImages.TryAdd(i - 1, imgDocs);

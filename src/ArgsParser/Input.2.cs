@@ -37,7 +37,7 @@ public class Input
 						throw new ArgumentException($"Invalid output path {state.OutputPdfs}.");
 
 					foreach (var p in Directory.GetFiles(fullPath, Path.GetFileName(path)))
-						state.InPathsPwd.Add(new Tuple<string, string>(p, null));
+						state.InPathsPwd.Add(new Tuple<string, string>(Path.Combine(Path.GetDirectoryName(path), Path.GetFileName(p)), null));
 
 					// Only the first wildcard pattern is recorded; later ones keep the earlier
 					// value.

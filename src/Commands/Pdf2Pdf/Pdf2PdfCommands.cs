@@ -5,7 +5,6 @@ using System.Text;
 using CsvHelper;
 using CsvHelper.Configuration;
 using PdfTools.Pdf;
-using PdfTools.Pdf.Security;
 using PdfTools.PdfA.Conversion;
 using PdfTools.PdfA.Validation;
 

@@ -151,7 +151,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
 
                 if (state.IsVerbose)
                 {
-                    consoleReport.AppendLine(csvReport.ToString());
+                    consoleReport.Append(csvReport.Item2.ToString());
                 }
 
                 var conforming = result.IsConforming ? "conforms" : "does not conform";

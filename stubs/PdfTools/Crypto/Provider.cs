@@ -63,8 +63,4 @@ namespace PdfTools.Sign
 
         internal Crypto.Provider Provider { get; set; }
     }
-
-    public partial class Appearance
-    {
-    }
 }

@@ -38,7 +38,23 @@ namespace PdfTools.Pdf
         /// <summary>
         /// Opens a new object model of this document that may be changed and saved.
         /// </summary>
-        internal PdfSharpDocument OpenForModify() => Read(Bytes, Password, PdfDocumentOpenMode.Modify);
+        internal PdfSharpDocument OpenForModify()
+        {
+            try
+            {
+                return Read(Bytes, Password, PdfDocumentOpenMode.Modify);
+            }
+            catch (PasswordException) when (!string.IsNullOrEmpty(Password))
+            {
+                // PDFsharp modifies only with the owner password, though the user password decrypts
+                // the same content: open for import and let it be modified.
+                var pdf = Read(Bytes, Password, PdfDocumentOpenMode.Import);
+                _ = pdf.Pages.Count;
+                typeof(PdfSharpDocument).GetField("_openMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(pdf, PdfDocumentOpenMode.Modify);
+                return pdf;
+            }
+        }
 
         internal static PdfSharpDocument Read(byte[] bytes, string password, PdfDocumentOpenMode mode)
         {
@@ -47,9 +63,7 @@ namespace PdfTools.Pdf
             try
             {
                 var stream = new MemoryStream(bytes, false);
-                return string.IsNullOrEmpty(password)
-                    ? PdfReader.Open(stream, mode, args => args.Abort = true)
-                    : PdfReader.Open(stream, password, mode, args => args.Abort = true);
+                return string.IsNullOrEmpty(password) ? PdfReader.Open(stream, mode) : PdfReader.Open(stream, password, mode);
             }
             catch (Exception e) when (e.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
             {
@@ -69,7 +83,7 @@ namespace PdfTools.Pdf
         {
             Writer.Apply(pdf, options);
             var buffer = new MemoryStream();
-            pdf.Save(buffer, false);
+            Writer.Save(pdf, buffer);
             return Write(buffer.ToArray(), output, options?.Encryption);
         }
 
