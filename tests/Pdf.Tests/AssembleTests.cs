@@ -172,7 +172,15 @@ namespace Pdf.Tests
             Samples.Pdf(P("a.pdf"));
             Assert.Contains("Verbose mode set.", Cli.Run("-verbose", P("a.pdf"), "merge", P("v.pdf")).Out);
             Assert.Contains("Elapsed time [ms]", Cli.Run("-time", P("a.pdf"), "merge", P("t.pdf")).Out);
-            Ok(Cli.Run("-proxy", "http://127.0.0.1:1", P("a.pdf"), "merge", P("p.pdf")));
+            try
+            {
+                Ok(Cli.Run("-proxy", "http://127.0.0.1:1", P("a.pdf"), "merge", P("p.pdf")));
+                Assert.Equal(new Uri("http://127.0.0.1:1"), PdfTools.Sdk.Proxy);
+            }
+            finally
+            {
+                PdfTools.Sdk.Proxy = null;
+            }
         }
 
         [Theory]

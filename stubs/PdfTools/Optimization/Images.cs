@@ -100,7 +100,7 @@ namespace PdfTools.Optimization
             var e = image.Elements;
             var filters = Optimizer.Filters(image);
             var lossy = filters.SequenceEqual(new[] { "/DCTDecode" });
-            var components = Components(Optimizer.Value(e["/ColorSpace"]));
+            var components = Components(PdfTools.Pdf.Writer.Resolve(e["/ColorSpace"]));
             if (e.GetBoolean("/ImageMask") || e.ContainsKey("/Decode") || e.ContainsKey("/Mask") || e.GetInteger("/BitsPerComponent") != 8
                 || components == 0 || !lossy && filters.Any(f => f == "/DCTDecode" || !Optimizer.GeneralFilters.Contains(f)))
                 return;
@@ -144,9 +144,6 @@ namespace PdfTools.Optimization
                 case CompressionAlgorithmSelection.Balanced:
                     if (!lossy)
                         choices.Add(Flate(pixels, gray, image.Owner));
-                    choices.Add((Jpeg(pixels, quality), "/DCTDecode", null));
-                    break;
-                case CompressionAlgorithmSelection.Speed:
                     choices.Add((Jpeg(pixels, quality), "/DCTDecode", null));
                     break;
             }

@@ -108,14 +108,13 @@ namespace PdfTools.Optimization
             dictionary.Elements["/Filter"] = new PdfName("/FlateDecode");
         }
 
-        internal static string[] Filters(PdfDictionary dictionary) => Value(dictionary.Elements["/Filter"]) switch
+        internal static string[] Filters(PdfDictionary dictionary) => PdfTools.Pdf.Writer.Resolve(dictionary.Elements["/Filter"]) switch
         {
             PdfArray array => array.Elements.Select(f => f.ToString()).ToArray(),
             null => Array.Empty<string>(),
             var filter => new[] { filter.ToString() },
         };
 
-        internal static PdfItem Value(PdfItem item) => item is PdfReference reference ? reference.Value : item;
 
         internal static byte[] Deflate(ReadOnlySpan<byte> data)
         {

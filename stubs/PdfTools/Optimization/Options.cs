@@ -9,8 +9,6 @@ namespace PdfTools.Optimization
         PreserveQuality,
         /// <summary>JPEG at the quality, or Flate for a lossless image when that is smaller.</summary>
         Balanced,
-        /// <summary>JPEG at the quality, without trying Flate.</summary>
-        Speed,
     }
 
     /// <summary>

@@ -114,8 +114,8 @@ namespace PdfTools.PdfA.Conversion
             {
                 var leaf = Rules.Array(node, "/Names")?.Elements;
                 for (int i = 0; i + 1 < (leaf?.Count ?? 0); i += 2)
-                    entries.Add(((Rules.Resolve(leaf[i]) as PdfString)?.Value ?? "", leaf[i + 1]));
-                foreach (var kid in Rules.Array(node, "/Kids")?.Elements.Select(Rules.Resolve).OfType<PdfDictionary>() ?? Enumerable.Empty<PdfDictionary>())
+                    entries.Add(((Writer.Resolve(leaf[i]) as PdfString)?.Value ?? "", leaf[i + 1]));
+                foreach (var kid in Rules.Array(node, "/Kids")?.Elements.Select(Writer.Resolve).OfType<PdfDictionary>() ?? Enumerable.Empty<PdfDictionary>())
                     Collect(kid);
             }
             Collect(Rules.Dict(names, "/EmbeddedFiles"));

@@ -99,10 +99,9 @@ namespace PdfTools.PdfA.Validation
             });
         }
 
-        internal static PdfItem Resolve(PdfItem item) => item is PdfSharp.Pdf.Advanced.PdfReference r ? r.Value : item;
-        internal static PdfDictionary Dict(PdfDictionary owner, string key) => owner == null ? null : Resolve(owner.Elements[key]) as PdfDictionary;
-        internal static PdfArray Array(PdfDictionary owner, string key) => owner == null ? null : Resolve(owner.Elements[key]) as PdfArray;
-        private static string Name(PdfDictionary owner, string key) => owner == null ? null : (Resolve(owner.Elements[key]) as PdfName)?.Value;
+        internal static PdfDictionary Dict(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfDictionary;
+        internal static PdfArray Array(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfArray;
+        private static string Name(PdfDictionary owner, string key) => owner == null ? null : (Writer.Resolve(owner.Elements[key]) as PdfName)?.Value;
 
         // The mends of identification, output intent, encryption and metadata are done by the
         // converter as it writes the output, so their Mend does nothing here.
@@ -128,7 +127,7 @@ namespace PdfTools.PdfA.Validation
         private void CheckOutputIntent()
         {
             var intents = Array(Catalog, "/OutputIntents");
-            if (intents != null && intents.Elements.Any(i => Resolve(i) is PdfDictionary d && Name(d, "/S") == "/GTS_PDFA1" && Dict(d, "/DestOutputProfile") != null))
+            if (intents != null && intents.Elements.Any(i => Writer.Resolve(i) is PdfDictionary d && Name(d, "/S") == "/GTS_PDFA1" && Dict(d, "/DestOutputProfile") != null))
                 return;
             Add(ErrorCategory.OutputIntent, "The document has no PDF/A output intent (GTS_PDFA1).", "document catalog", 0, 0, Written, "Added an sRGB output intent.");
         }
@@ -173,7 +172,7 @@ namespace PdfTools.PdfA.Validation
                         continue;
                     var name = Name(font, "/BaseFont") ?? key;
                     var subtype = Name(font, "/Subtype");
-                    var program = subtype == "/Type0" ? Resolve(Array(font, "/DescendantFonts")?.Elements.FirstOrDefault()) as PdfDictionary : font;
+                    var program = subtype == "/Type0" ? Writer.Resolve(Array(font, "/DescendantFonts")?.Elements.FirstOrDefault()) as PdfDictionary : font;
                     var descriptor = Dict(program, "/FontDescriptor");
                     if (subtype != "/Type3" && !new[] { "/FontFile", "/FontFile2", "/FontFile3" }.Any(k => descriptor?.Elements.ContainsKey(k) == true))
                         Add(ErrorCategory.Font, $"The font {name.TrimStart('/')} is not embedded.", $"font {name.TrimStart('/')}", pageNo, No(font));
@@ -198,7 +197,7 @@ namespace PdfTools.PdfA.Validation
             {
                 var page = _pdf.Pages[i];
                 CheckActions(page, "page", i + 1);
-                foreach (var annotation in Array(page, "/Annots")?.Elements.Select(Resolve).OfType<PdfDictionary>() ?? Enumerable.Empty<PdfDictionary>())
+                foreach (var annotation in Array(page, "/Annots")?.Elements.Select(Writer.Resolve).OfType<PdfDictionary>() ?? Enumerable.Empty<PdfDictionary>())
                     CheckActions(annotation, "annotation", i + 1);
             }
         }
@@ -228,7 +227,7 @@ namespace PdfTools.PdfA.Validation
                 foreach (var key in states?.Elements.Keys ?? System.Array.Empty<string>())
                 {
                     var state = Dict(states, key);
-                    if (state?.Elements["/SMask"] is PdfItem mask && !(Resolve(mask) is PdfName { Value: "/None" }))
+                    if (state?.Elements["/SMask"] is PdfItem mask && !(Writer.Resolve(mask) is PdfName { Value: "/None" }))
                         Add(ErrorCategory.Transparency, "A graphics state uses a soft mask.", "graphics state", pageNo, No(state),
                             () => state.Elements["/SMask"] = new PdfName("/None"), "Removed the soft mask of a graphics state.", true);
                 }
@@ -315,7 +314,7 @@ namespace PdfTools.PdfA.Validation
         {
             if (Dict(Catalog, "/StructTreeRoot") == null)
                 Add(ErrorCategory.Structure, "The document has no structure tree.", "document catalog", 0, No(Catalog));
-            if (!(Resolve(Dict(Catalog, "/MarkInfo")?.Elements["/Marked"]) is PdfBoolean { Value: true }))
+            if (!(Writer.Resolve(Dict(Catalog, "/MarkInfo")?.Elements["/Marked"]) is PdfBoolean { Value: true }))
                 Add(ErrorCategory.Structure, "The document is not marked (MarkInfo Marked true).", "document catalog", 0, No(Catalog));
             if (string.IsNullOrWhiteSpace(_pdf.Language))
                 Add(ErrorCategory.Structure, "The document has no language (Lang).", "document catalog", 0, No(Catalog));
