@@ -117,6 +117,12 @@ namespace Pdf.Tests
             Assert.False(pdf.SecuritySettings.PermitExtractContent);
             Assert.Equal(-3388, pdf.SecurityHandler.Elements.GetInteger("/P"));
             Assert.Equal(1, Read(P("out.pdf"), "u").PageCount);
+
+            // Without SupportDisabilities bit 10 is clear, and the keys rest on that value.
+            Ok(Cli.Run(P("a.pdf"), "merge", P("print.pdf"), "-opw", "o", "Print"));
+            pdf = Read(P("print.pdf"), "o");
+            Assert.Equal(-3900, pdf.SecurityHandler.Elements.GetInteger("/P"));
+            Assert.Equal(1, Read(P("print.pdf")).PageCount);
         }
 
         [Fact]
@@ -127,6 +133,13 @@ namespace Pdf.Tests
             Assert.Equal(2, Read(P("out.pdf")).PageCount);
             Assert.Equal(5, Cli.Run(P("enc.pdf"), "-pw", "bad", "merge", P("x.pdf")).Code);
             Assert.Equal(5, Cli.Run(P("enc.pdf"), "merge", P("x.pdf")).Code);
+            Assert.Equal(5, Cli.Run(P("enc.pdf"), "optimize-web", P("x.pdf")).Code);
+
+            // An empty user password opens the file without -pw, for the commands that rewrite it too.
+            Samples.Pdf(P("owner.pdf"), 1, "", "o");
+            Ok(Cli.Run(P("owner.pdf"), "optimize-web", P("web.pdf")));
+            Ok(Cli.Run(P("owner.pdf"), "convert", "-cl", "PDF/A-2b", P("pdfa.pdf")));
+            Ok(Cli.Run(P("pdfa.pdf"), "validate", "-cl", "PDF/A-2b"));
         }
 
         [Fact]

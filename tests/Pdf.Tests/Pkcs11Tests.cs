@@ -15,7 +15,8 @@ namespace Pdf.Tests
 {
     /// <summary>
     /// A SoftHSM token in a temporary folder: an RSA key generated on the token (sensitive, never
-    /// extractable) with its certificate "Cert 1", and the issuing CA's certificate "Test CA".
+    /// extractable) with its certificate "Cert 1", and the issuing CA's certificate "Test CA"; beside
+    /// it signer.p12 (password "secret"), a key and certificate of the same CA without the CA's.
     /// </summary>
     public class SoftHsmToken
     {
@@ -52,8 +53,12 @@ namespace Pdf.Tests
                 var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
                 var request = new CertificateRequest("CN=Cert 1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation, true));
-                Certificate = request.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), new byte[] { 7, 1 });
+                Certificate = request.Create(ca, ca.NotBefore, ca.NotAfter, new byte[] { 7, 1 });
                 File.WriteAllText(Path.Combine(Dir, "ca.pem"), ca.ExportCertificatePem());
+                using var signerKey = RSA.Create(2048);
+                var signer = new CertificateRequest("CN=Signer", signerKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                    .Create(ca, ca.NotBefore, ca.NotAfter, new byte[] { 7, 2 });
+                File.WriteAllBytes(Path.Combine(Dir, "signer.p12"), signer.CopyWithPrivateKey(signerKey).Export(X509ContentType.Pkcs12, "secret"));
 
                 foreach (var (label, id, cert) in new[] { ("Test CA", (byte)2, ca), ("Cert 1", (byte)1, Certificate) })
                     session.CreateObject(new List<IObjectAttribute> { f.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
@@ -173,6 +178,12 @@ namespace Pdf.Tests
             Assert.True(code == 0, err);
             Assert.Equal(File.ReadAllBytes(signed), File.ReadAllBytes(output)[..(int)new FileInfo(signed).Length]);
             Assert.Contains("/DSS", File.ReadAllText(output, Encoding.Latin1));
+
+            // The signature of a PKCS#12 without the CA: the token's CA certificate completes its chain.
+            Assert.Equal(0, Cli.Run(Input(), "sign-builtin", Path.Combine(token.Dir, "signer.p12"), "secret", signed).Code);
+            Assert.Equal(0, Cli.Run(signed, "process-signatures", "-pkcs11", Module, "", "1234", "-avi", "All", output).Code);
+            (code, var text, _) = Cli.Run(output, "validate-signatures", "-cs", "EmbedInDocument", "-tc", Path.Combine(token.Dir, "ca.pem"));
+            Assert.Contains("Chain     : complete chain", text);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+// Replacement for the SDK's cryptographic providers: their common base, hash algorithms and signature configurations.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -20,6 +21,11 @@ namespace PdfTools.Crypto
         /// URL of the RFC 3161 time-stamp authority; null means no time-stamps.
         /// </summary>
         public Uri TimestampUrl { get; set; }
+
+        /// <summary>
+        /// The certificates that the provider holds, a source for validation information.
+        /// </summary>
+        internal virtual IEnumerable<X509Certificate2> HeldCertificates => [];
 
         public virtual void Dispose()
         {

@@ -1,3 +1,4 @@
+// Replacement for the SDK's time-stamp client: RFC 3161 requests over HTTP.
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's document assembler: merging and splitting pages with their parts, over PDFsharp.
 using System.Security.Cryptography;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's document assembly options: copy and removal strategies.
 namespace PdfTools.DocumentAssembly
 {
     /// <summary>

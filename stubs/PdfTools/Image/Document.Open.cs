@@ -1,3 +1,4 @@
+// Replacement for the SDK's image documents: reading JPEG, PNG, BMP, GIF and TIFF pages, over LibTiff.Net.
 using BitMiracle.LibTiff.Classic;
 using SkiaSharp;
 

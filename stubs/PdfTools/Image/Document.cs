@@ -1,3 +1,4 @@
+// Replacement for the SDK's image documents: an opened image file and its pages.
 namespace PdfTools.Image
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Replacement for the SDK's image documents: the image files that the SDK writes.
 namespace PdfTools.Image
 {
     public partial class Document

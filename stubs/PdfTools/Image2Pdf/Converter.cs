@@ -1,3 +1,4 @@
+// Replacement for the SDK's image to PDF converter: placing image pages on PDF pages, over PDFsharp.
 using System.Globalization;
 using System.IO.Compression;
 using PdfSharp.Pdf;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's image to PDF options: how an image is mapped onto its page.
 using PdfTools.Geometry.Units;
 
 namespace PdfTools.Image2Pdf

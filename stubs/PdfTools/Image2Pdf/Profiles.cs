@@ -1,3 +1,4 @@
+// Replacement for the SDK's image to PDF profiles: the default and the archive profile.
 using PdfTools.Pdf;
 
 namespace PdfTools.Image2Pdf.Profiles

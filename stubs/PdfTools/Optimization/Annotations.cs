@@ -1,3 +1,4 @@
+// Replacement for the SDK's optimizer: copying, flattening or removing annotations and form fields.
 using System.Globalization;
 using System.Numerics;
 using System.Text;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's optimizer: downsampling and recompressing images.
 using System.Buffers.Binary;
 using System.Numerics;
 using PdfSharp.Pdf;

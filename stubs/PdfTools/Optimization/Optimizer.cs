@@ -1,3 +1,4 @@
+// Replacement for the SDK's optimizer: rewriting a document as its profile asks, over PDFsharp.
 using System.IO.Compression;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;

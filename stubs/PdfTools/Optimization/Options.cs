@@ -1,3 +1,4 @@
+// Replacement for the SDK's optimization options: compression, conversion and removal strategies.
 namespace PdfTools.Optimization
 {
     /// <summary>

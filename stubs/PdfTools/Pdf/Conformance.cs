@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF conformance: a PDF version or a PDF/A part and level.
 using System.Text.RegularExpressions;
 
 namespace PdfTools.Pdf

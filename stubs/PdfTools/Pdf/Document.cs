@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF documents: opening, passwords and saving, over PDFsharp.
 using System.Text.RegularExpressions;
 using PdfSharp.Pdf.IO;
 using PdfSharpDocument = PdfSharp.Pdf.PdfDocument;
@@ -44,10 +45,10 @@ namespace PdfTools.Pdf
             {
                 return Read(Bytes, Password, PdfDocumentOpenMode.Modify);
             }
-            catch (PasswordException) when (!string.IsNullOrEmpty(Password))
+            catch (PasswordException)
             {
-                // PDFsharp modifies only with the owner password, though the user password decrypts
-                // the same content: open for import and let it be modified.
+                // PDFsharp modifies only with the owner password, though the user password (or none,
+                // where it is empty) decrypts the same content: open for import and let it be modified.
                 var pdf = Read(Bytes, Password, PdfDocumentOpenMode.Import);
                 _ = pdf.Pages.Count;
                 typeof(PdfSharpDocument).GetField("_openMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)

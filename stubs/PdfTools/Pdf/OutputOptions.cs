@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF output options: encryption, permissions and document information.
 namespace PdfTools.Pdf
 {
     /// <summary>

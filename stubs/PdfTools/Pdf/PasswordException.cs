@@ -1,3 +1,4 @@
+// Replacement for the SDK's errors: a missing or wrong password.
 namespace PdfTools.Pdf
 {
     /// <summary>

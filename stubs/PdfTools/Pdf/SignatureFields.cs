@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature fields: reading the signed and unsigned fields of a document.
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Security.Cryptography.Pkcs;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF writing: output options, claimed conformance, XMP metadata and saving, over PDFsharp.
 using System.Globalization;
 using System.Reflection;
 using System.Text;
@@ -143,7 +144,10 @@ namespace PdfTools.Pdf
                 info.SetString("/Producer", PdfSharp.PdfSharpProductVersionInformation.Producer);
             var xmp = WriteXmp(pdf, ReadPdfAIdentification(pdf));
             typeof(PdfSharpDocument).GetField("_info", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pdf, new PdfDocumentInformation(pdf));
-            var buffer = new MemoryStream();
+            // PDFsharp sets bit 10 (extraction for accessibility) whatever was asked: where it wasn't,
+            // the keys are made again with the asked permissions before the first object is written.
+            var asked = pdf.SecuritySettings.IsEncrypted ? (uint)pdf.SecurityHandler.Elements.GetInteger("/P") : 512u;
+            var buffer = new BeforeWriting(() => { if ((asked & 512) == 0) ClearAccessibilityPermission(pdf); });
             pdf.Save(buffer, false);
             var bytes = buffer.ToArray();
             var theirs = $"/Metadata {pdf.Internals.Catalog.Elements.GetReference("/Metadata").ObjectNumber} 0 R";
@@ -152,6 +156,37 @@ namespace PdfTools.Pdf
             if (at >= 0 && ours.Length == theirs.Length)
                 Encoding.Latin1.GetBytes(ours, 0, ours.Length, bytes, at);
             stream.Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>
+        /// Clears bit 10 of the permissions of a document that is being saved, and makes the owner
+        /// and user values and the key that rest on them again.
+        /// </summary>
+        static void ClearAccessibilityPermission(PdfSharpDocument pdf)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+            var handler = pdf.SecurityHandler;
+            var encryption = typeof(PdfStandardSecurityHandler).GetMethod("GetEncryption", flags).Invoke(handler, null);
+            string Password(string name) => (string)typeof(PdfStandardSecurityHandler).GetProperty(name, flags).GetValue(handler);
+            var (user, owner) = (Password("UserPassword"), Password("OwnerPassword"));
+            var permissions = (uint)handler.Elements.GetInteger("/P") & ~512u;
+            var (u, o) = ((byte[], byte[]))encryption.GetType().GetMethod("ComputeOwnerAndUserValues", flags).Invoke(encryption,
+                [user, string.IsNullOrEmpty(owner) ? user : owner, Encoding.Latin1.GetBytes(pdf.Internals.FirstDocumentID), permissions]);
+            handler.Elements.SetInteger("/P", (int)permissions);
+            handler.Elements.SetString("/U", Encoding.Latin1.GetString(u));
+            handler.Elements.SetString("/O", Encoding.Latin1.GetString(o));
+        }
+
+        /// <summary>
+        /// A memory stream that runs an action before the first bytes are written into it.
+        /// </summary>
+        sealed class BeforeWriting(Action action) : MemoryStream
+        {
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Interlocked.Exchange(ref action, null)?.Invoke();
+                base.Write(buffer, offset, count);
+            }
         }
 
         /// <summary>

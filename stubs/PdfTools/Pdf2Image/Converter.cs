@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF to image converter: rendering pages to TIFF, PNG and JPEG, over PDFtoImage and LibTiff.Net.
 using BitMiracle.LibTiff.Classic;
 using PDFtoImage;
 using PdfTools.Pdf2Image.Profiles;

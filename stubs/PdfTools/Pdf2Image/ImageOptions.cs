@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF to image options: colour spaces, compression and image sizes.
 using BitMiracle.LibTiff.Classic;
 using PdfTools.Geometry.Units;
 using SkiaSharp;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature appearances: the visible box of a signature, read from an appearance file.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;

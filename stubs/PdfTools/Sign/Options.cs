@@ -1,3 +1,4 @@
+// Replacement for the SDK's signing options: signature removal, validation information and certification permissions.
 namespace PdfTools.Sign
 {
     /// <summary>

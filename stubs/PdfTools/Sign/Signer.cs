@@ -1,3 +1,4 @@
+// Replacement for the SDK's signer: signing, certifying, time-stamping, signature fields and validation information.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
@@ -88,15 +89,15 @@ namespace PdfTools.Sign
         /// </summary>
         public Pdf.Document Process(Pdf.Document document, Stream streamOut, OutputOptions outputOptions = null, Crypto.Provider provider = null)
         {
-            return Write(document, outputOptions, streamOut, null);
+            return Write(document, outputOptions, streamOut, null, provider);
         }
 
         /// <summary>
         /// Removes signatures (a rewrite) and applies encryption or document information as the
         /// options ask, then the step (an incremental update), then adds validation information
-        /// (another one), and writes the result.
+        /// (another one, completed from the provider's certificates), and writes the result.
         /// </summary>
-        Pdf.Document Write(Pdf.Document document, OutputOptions options, Stream output, Func<Pdf.Document, byte[]> step)
+        Pdf.Document Write(Pdf.Document document, OutputOptions options, Stream output, Func<Pdf.Document, byte[]> step, Crypto.Provider provider = null)
         {
             var removal = options?.RemoveSignatures ?? SignatureRemoval.None;
             var validation = options?.AddValidationInformation ?? AddValidationInformation.None;
@@ -117,7 +118,7 @@ namespace PdfTools.Sign
             if (step != null)
                 doc = Open(step(doc));
             if (validation != AddValidationInformation.None)
-                doc = Open(AddValidation(doc, validation));
+                doc = Open(AddValidation(doc, validation, provider?.HeldCertificates.ToList() ?? []));
             return Pdf.Document.Write(doc.Bytes, output);
         }
 
@@ -310,10 +311,11 @@ namespace PdfTools.Sign
 
         /// <summary>
         /// Appends a document security store (DSS) with the certificates of the signatures (and of
-        /// their time-stamps), and the CRLs that their distribution points give; a warning names
-        /// each certificate whose revocation information can't be had.
+        /// their time-stamps, with the held issuers that complete their chains), and the CRLs that
+        /// their distribution points give; a warning names each certificate whose revocation
+        /// information can't be had.
         /// </summary>
-        byte[] AddValidation(Pdf.Document doc, AddValidationInformation which)
+        byte[] AddValidation(Pdf.Document doc, AddValidationInformation which, List<X509Certificate2> held)
         {
             var signatures = doc.SignatureFields.OfType<SignedSignatureField>().ToList();
             if (which == AddValidationInformation.Latest && signatures.Count > 0)
@@ -330,7 +332,12 @@ namespace PdfTools.Sign
 
             foreach (var signature in signatures)
             {
-                foreach (var certificate in Certificates(signature.Contents))
+                var chain = Certificates(signature.Contents).ToList();
+                for (int i = 0; i < chain.Count; i++)
+                    if (!chain.Any(c => c.SubjectName.RawData.AsSpan().SequenceEqual(chain[i].IssuerName.RawData))
+                        && held.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(chain[i].IssuerName.RawData)) is { } issuer)
+                        chain.Add(issuer);
+                foreach (var certificate in chain)
                 {
                     if (!known.Add(Convert.ToHexString(SHA256.HashData(certificate.RawData))))
                         continue;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signer: incremental updates appended to a document.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validation: reading certificate revocation lists.
 using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

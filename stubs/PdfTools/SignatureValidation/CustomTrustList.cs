@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validation: the custom trust list of certificates.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validation: selectors, time and data sources, and indications.
 namespace PdfTools.SignatureValidation
 {
     public enum SignatureSelector

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validation results: constraint results and validation results.
 using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using PdfTools.Pdf;

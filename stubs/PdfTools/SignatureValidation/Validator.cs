@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validator: checking signatures, time-stamps, certificate chains and revocation.
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;

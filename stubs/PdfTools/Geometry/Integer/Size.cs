@@ -1,3 +1,4 @@
+// Replacement for the SDK's integer geometry: a size in pixels.
 namespace PdfTools.Geometry.Integer
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Replacement for the SDK's geometry units: a length with its unit.
 using System.Globalization;
 using System.Text.RegularExpressions;
 

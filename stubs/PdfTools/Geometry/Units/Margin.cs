@@ -1,3 +1,4 @@
+// Replacement for the SDK's geometry units: page margins.
 namespace PdfTools.Geometry.Units
 {
     /// <summary>

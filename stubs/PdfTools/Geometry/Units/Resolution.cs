@@ -1,3 +1,4 @@
+// Replacement for the SDK's geometry units: a resolution in dots per inch.
 namespace PdfTools.Geometry.Units
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Replacement for the SDK's geometry units: a width and height.
 namespace PdfTools.Geometry.Units
 {
     /// <summary>

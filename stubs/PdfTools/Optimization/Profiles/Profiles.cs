@@ -1,3 +1,4 @@
+// Replacement for the SDK's optimization profiles: web, print, archive, minimal file size and MRC.
 namespace PdfTools.Optimization.Profiles
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Replacement for the SDK's PDF to image profiles: fax, archive and viewing.
 using PdfTools.Geometry.Units;
 
 namespace PdfTools.Pdf2Image.Profiles

@@ -1,3 +1,4 @@
+// Replacement for the SDK's signature validation profiles: validation options and trust constraints.
 namespace PdfTools.SignatureValidation.Profiles
 {
     /// <summary>

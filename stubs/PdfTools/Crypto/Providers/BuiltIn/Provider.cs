@@ -1,3 +1,4 @@
+// Replacement for the SDK's built-in provider: signing keys from PKCS#12 files and time-stamps over HTTP.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 

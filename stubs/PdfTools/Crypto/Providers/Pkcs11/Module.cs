@@ -1,3 +1,4 @@
+// Replacement for the SDK's PKCS#11 modules: loading a module and finding its devices, over Pkcs11Interop.
 using System.Runtime.InteropServices;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;

@@ -1,3 +1,4 @@
+// Replacement for the SDK's PKCS#11 sessions: logging in, and the token's certificates and signing keys.
 using System.Security.Cryptography.X509Certificates;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
@@ -98,6 +99,8 @@ namespace PdfTools.Crypto.Providers.Pkcs11
                 .Select(h => (h, Attribute(h, CKA.CKA_LABEL).GetValueAsString(),
                     X509CertificateLoader.LoadCertificate(Attribute(h, CKA.CKA_VALUE).GetValueAsByteArray())))
                 .ToList();
+
+        internal override IEnumerable<X509Certificate2> HeldCertificates => Certificates.Select(c => c.Certificate);
 
         /// <summary>
         /// Signs on the token. With full parallelization each call has its own session (the login

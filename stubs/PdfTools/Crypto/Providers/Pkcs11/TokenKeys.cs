@@ -1,3 +1,4 @@
+// Replacement for the SDK's PKCS#11 keys: RSA and ECDSA keys that sign on the token.
 using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
