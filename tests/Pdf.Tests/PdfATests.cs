@@ -49,15 +49,15 @@ namespace Pdf.Tests
             pdf.Pages[0].Elements.GetDictionary("/Resources").Elements.GetDictionary(kind) ?? Add(pdf, pdf.Pages[0].Elements.GetDictionary("/Resources"), kind);
 
         // A Type1 font that is neither embedded nor has a ToUnicode map.
-        static readonly Action<PdfDocument> UnembeddedFont = pdf =>
+        static readonly Func<PdfDocument, PdfDictionary> UnembeddedFont = pdf =>
             Add(pdf, Resources(pdf, "/Font"), "/F9", ("/Type", new PdfName("/Font")), ("/Subtype", new PdfName("/Type1")), ("/BaseFont", new PdfName("/Helvetica")));
 
-        // A font with an (empty) embedded program but no ToUnicode map.
+        // A symbolic TrueType font with an (empty) embedded program but no encoding or ToUnicode map.
         static readonly Action<PdfDocument> NoToUnicode = pdf =>
         {
             var program = Add(pdf, null, null);
             program.CreateStream(new byte[] { 0 });
-            var descriptor = Add(pdf, null, null, ("/Type", new PdfName("/FontDescriptor")), ("/FontName", new PdfName("/Sans")));
+            var descriptor = Add(pdf, null, null, ("/Type", new PdfName("/FontDescriptor")), ("/FontName", new PdfName("/Sans")), ("/Flags", new PdfInteger(4)));
             descriptor.Elements.SetReference("/FontFile2", program);
             Add(pdf, Resources(pdf, "/Font"), "/F9", ("/Type", new PdfName("/Font")), ("/Subtype", new PdfName("/TrueType")), ("/BaseFont", new PdfName("/Sans")))
                 .Elements.SetReference("/FontDescriptor", descriptor);
@@ -162,10 +162,24 @@ namespace Pdf.Tests
             Assert.Contains("W, Conversion, ", File.ReadAllText(log));
             Assert.Contains("/DCTDecode", File.ReadAllText(output, Encoding.Latin1));
 
-            (code, text, _) = Cli.Run(Sample(Path.Combine(dir, "f.pdf"), null, UnembeddedFont), "convert", "-log", log, output);
+            // Helvetica is embedded from its installed clone, with a ToUnicode map from its encoding.
+            (code, _, _) = Cli.Run(Sample(Path.Combine(dir, "f.pdf"), null, pdf => UnembeddedFont(pdf)), "convert", "-cl", "PDF/A-2u", "-ll", "info", "-log", log, output);
+            Assert.Equal(0, code);
+            Assert.Contains(File.ReadAllLines(log), r => r.StartsWith("I, Conversion, ") && r.Contains("Embedded the font NimbusSans-Regular for Helvetica.\", Font"));
+            Assert.Contains(File.ReadAllLines(log), r => r.StartsWith("I, Conversion, ") && r.Contains("ToUnicode"));
+            Assert.Equal(0, Cli.Run(output, "validate", "-cl", "PDF/A-2u").Code);
+            using (var pdf = PdfReader.Open(output, PdfDocumentOpenMode.Import))
+            {
+                var font = pdf.Pages[0].Elements.GetDictionary("/Resources").Elements.GetDictionary("/Font").Elements.GetDictionary("/F9");
+                Assert.Equal(278, font.Elements.GetArray("/Widths").Elements.GetInteger(32 - font.Elements.GetInteger("/FirstChar")));
+                var program = font.Elements.GetDictionary("/FontDescriptor").Elements.GetDictionary("/FontFile");
+                Assert.Equal(program.Stream.UnfilteredValue.Length, new[] { "/Length1", "/Length2", "/Length3" }.Sum(program.Elements.GetInteger));
+            }
+
+            (code, text, _) = Cli.Run(Sample(Path.Combine(dir, "n.pdf"), null, pdf => UnembeddedFont(pdf).Elements.SetName("/BaseFont", "/NoSuchFont")), "convert", "-log", log, output);
             Assert.Equal(9, code);
             Assert.Contains("Not possible to convert", text);
-            Assert.Contains("E, Conversion, ", File.ReadAllText(log));
+            Assert.Contains(File.ReadAllLines(log), r => r.StartsWith("E, Conversion, ") && r.Contains("The font NoSuchFont is not embedded."));
         }
 
         [Fact]
@@ -229,7 +243,7 @@ namespace Pdf.Tests
         {
             var change = breach switch
             {
-                nameof(UnembeddedFont) => UnembeddedFont,
+                nameof(UnembeddedFont) => pdf => UnembeddedFont(pdf),
                 nameof(NoToUnicode) => NoToUnicode,
                 nameof(JavaScript) => JavaScript,
                 nameof(MaskedImage) => MaskedImage,
@@ -240,6 +254,30 @@ namespace Pdf.Tests
             Assert.Contains(Errors(path, conformance), e => e.Category == category);
             if (claim != null && breach != null)
                 Assert.Empty(Errors(Sample(path, claim), conformance));
+        }
+
+        [Fact]
+        public void UnicodeRuleExemptsWhatPdfAExempts()
+        {
+            var dir = Cli.TempDir();
+            List<ValidatorErrorEventArgs> UnicodeErrors(Action<PdfDictionary> change) => Errors(Sample(Path.Combine(dir, "u.pdf"), "2u", pdf =>
+            {
+                NoToUnicode(pdf);
+                change(Resources(pdf, "/Font").Elements.GetDictionary("/F9"));
+            }), "PDF/A-2u").Where(e => e.Category == ErrorCategory.Unicode).ToList();
+            PdfArray Differences(params string[] names) => new(null, new PdfItem[] { new PdfInteger(65) }.Concat(names.Select(n => new PdfName(n))).ToArray());
+
+            Assert.Empty(UnicodeErrors(font => font.Elements.SetName("/Encoding", "/WinAnsiEncoding")));
+            Assert.Empty(UnicodeErrors(font => font.Elements.GetDictionary("/FontDescriptor").Elements.SetInteger("/Flags", 32)));
+            Assert.Empty(UnicodeErrors(font => font.Elements["/Encoding"] = new PdfDictionary { Elements = { ["/Differences"] = Differences("/eacute", "/A") } }));
+            Assert.NotEmpty(UnicodeErrors(font => font.Elements["/Encoding"] = new PdfDictionary { Elements = { ["/Differences"] = Differences("/eacute", "/g123") } }));
+            Assert.NotEmpty(UnicodeErrors(font => font.Elements.SetName("/Encoding", "/StandardEncoding")));
+
+            // A WinAnsi font embedded by its maker converts to level u as it is.
+            var output = Path.Combine(dir, "out.pdf");
+            Assert.Equal(0, Cli.Run(Sample(Path.Combine(dir, "w.pdf"), null, pdf => { NoToUnicode(pdf); Resources(pdf, "/Font").Elements.GetDictionary("/F9").Elements.SetName("/Encoding", "/WinAnsiEncoding"); }),
+                "convert", "-cl", "PDF/A-2u", output).Code);
+            Assert.Equal(0, Cli.Run(output, "validate", "-cl", "PDF/A-2u").Code);
         }
 
         [Fact]

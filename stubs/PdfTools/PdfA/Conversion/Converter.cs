@@ -1,6 +1,6 @@
 // Plain stand-in for the SDK's PDF/A converter: it mends what the rules of ../Validation/Rules.cs
-// find (identification, output intent, encryption, forbidden actions, PDF/A-1 transparency and
-// embedded files), embeds invoices and associated files, and reports each step through
+// find (identification, output intent, encryption, fonts that are not embedded, ToUnicode maps,
+// forbidden actions, PDF/A-1 transparency and embedded files), embeds invoices and associated files, and reports each step through
 // ConversionEvent. What it cannot mend is an Error event, and then Convert throws.
 using PdfSharp.Pdf;
 using PdfTools.Pdf;

@@ -101,7 +101,7 @@ namespace PdfTools.PdfA.Validation
 
         internal static PdfDictionary Dict(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfDictionary;
         internal static PdfArray Array(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfArray;
-        private static string Name(PdfDictionary owner, string key) => owner == null ? null : (Writer.Resolve(owner.Elements[key]) as PdfName)?.Value;
+        internal static string Name(PdfDictionary owner, string key) => owner == null ? null : (Writer.Resolve(owner.Elements[key]) as PdfName)?.Value;
 
         // The mends of identification, output intent, encryption and metadata are done by the
         // converter as it writes the output, so their Mend does nothing here.
@@ -174,10 +174,20 @@ namespace PdfTools.PdfA.Validation
                     var subtype = Name(font, "/Subtype");
                     var program = subtype == "/Type0" ? Writer.Resolve(Array(font, "/DescendantFonts")?.Elements.FirstOrDefault()) as PdfDictionary : font;
                     var descriptor = Dict(program, "/FontDescriptor");
+                    StandIn standIn = null;
                     if (subtype != "/Type3" && !new[] { "/FontFile", "/FontFile2", "/FontFile3" }.Any(k => descriptor?.Elements.ContainsKey(k) == true))
-                        Add(ErrorCategory.Font, $"The font {name.TrimStart('/')} is not embedded.", $"font {name.TrimStart('/')}", pageNo, No(font));
-                    if (unicode && !font.Elements.ContainsKey("/ToUnicode"))
-                        Add(ErrorCategory.Unicode, $"The font {name.TrimStart('/')} has no ToUnicode map.", $"font {name.TrimStart('/')}", pageNo, No(font));
+                    {
+                        standIn = subtype == "/Type0" ? null : Fonts.Find(name);
+                        Add(ErrorCategory.Font, $"The font {name.TrimStart('/')} is not embedded.", $"font {name.TrimStart('/')}", pageNo, No(font),
+                            standIn == null ? null : () => Fonts.Embed(_pdf, font, standIn), $"Embedded the font {standIn?.Metrics.FontName} for {name.TrimStart('/')}.");
+                    }
+                    if (unicode && Fonts.NeedsToUnicode(font, standIn != null ? "/Type1" : subtype, descriptor))
+                    {
+                        var map = subtype == "/Type0" ? null : Fonts.ToUnicode(font, Fonts.Encoding(font, standIn?.BuiltIn));
+                        var cmap = new PdfDictionary(_pdf);
+                        Add(ErrorCategory.Unicode, $"The font {name.TrimStart('/')} has no ToUnicode map.", $"font {name.TrimStart('/')}", pageNo, No(font),
+                            map == null ? null : () => { cmap.CreateStream(map); _pdf.Internals.AddObject(cmap); font.Elements.SetReference("/ToUnicode", cmap); }, $"Wrote a ToUnicode map for the font {name.TrimStart('/')}.");
+                    }
                 }
             }
         }
