@@ -101,7 +101,7 @@ namespace PdfTools.PdfA.Validation
 
         internal static PdfDictionary Dict(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfDictionary;
         internal static PdfArray Array(PdfDictionary owner, string key) => owner == null ? null : Writer.Resolve(owner.Elements[key]) as PdfArray;
-        internal static string Name(PdfDictionary owner, string key) => owner == null ? null : (Writer.Resolve(owner.Elements[key]) as PdfName)?.Value;
+        private static string Name(PdfDictionary owner, string key) => owner == null ? null : (Writer.Resolve(owner.Elements[key]) as PdfName)?.Value;
 
         // The mends of identification, output intent, encryption and metadata are done by the
         // converter as it writes the output, so their Mend does nothing here.
@@ -184,9 +184,8 @@ namespace PdfTools.PdfA.Validation
                     if (unicode && Fonts.NeedsToUnicode(font, standIn != null ? "/Type1" : subtype, descriptor))
                     {
                         var map = subtype == "/Type0" ? null : Fonts.ToUnicode(font, Fonts.Encoding(font, standIn?.BuiltIn));
-                        var cmap = new PdfDictionary(_pdf);
                         Add(ErrorCategory.Unicode, $"The font {name.TrimStart('/')} has no ToUnicode map.", $"font {name.TrimStart('/')}", pageNo, No(font),
-                            map == null ? null : () => { cmap.CreateStream(map); _pdf.Internals.AddObject(cmap); font.Elements.SetReference("/ToUnicode", cmap); }, $"Wrote a ToUnicode map for the font {name.TrimStart('/')}.");
+                            map == null ? null : () => { var cmap = new PdfDictionary(_pdf); cmap.CreateStream(map); _pdf.Internals.AddObject(cmap); font.Elements.SetReference("/ToUnicode", cmap); }, $"Wrote a ToUnicode map for the font {name.TrimStart('/')}.");
                     }
                 }
             }
