@@ -128,7 +128,8 @@ namespace PdfTools.Shell
             public static PdfDocument Open(string path, string password)
             {
                 var doc = new PdfDocument(path);
-                doc.Document = Pdf.Document.Open(doc.Stream, password);
+                try { doc.Document = Pdf.Document.Open(doc.Stream, password); }
+                catch { doc.Dispose(); throw; }
                 return doc;
             }
             public static PdfDocument CreateInMemory()
@@ -145,7 +146,8 @@ namespace PdfTools.Shell
             public static ImageDocument Open(string path)
             {
                 var doc = new ImageDocument(path);
-                doc.Document = Image.Document.Open(doc.Stream);
+                try { doc.Document = Image.Document.Open(doc.Stream); }
+                catch { doc.Dispose(); throw; }
                 return doc;
             }
             public static ImageDocument Create(string path)

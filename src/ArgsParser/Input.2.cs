@@ -18,7 +18,8 @@ public class Input
 		}
 
 		string path = null;
-		while (args.TryPeek(out string currentArg))
+		// A pending path keeps the loop going once the arguments run out, so the else branch adds it.
+		while (args.TryPeek(out string currentArg) || !string.IsNullOrEmpty(path))
 		{
 			// A token with an extension counts as an input path.
 			if (Path.HasExtension(currentArg))

@@ -53,10 +53,8 @@ namespace PdfTools.Shell.ArgsParser
                 // next parser, so output options must come right after the output path.
                 while (args.TryPeek(out var token) && !isFinished)
                 {
-                    // This check runs before every token, including an unrecognised one, so any
-                    // remaining token after a non-PDF output path throws, even a metadata option
-                    // or a token meant for another parser.
-                    if (state.OutPath != null &&
+                    // A password option after a non-PDF output path throws.
+                    if ((token == "-opw" || token == "-upw") && state.OutPath != null &&
                         !String.Equals(Path.GetExtension(state.OutPath), ".pdf", StringComparison.OrdinalIgnoreCase))
                     {
                         throw new ArgumentException("Passwords can only be set for PDFs.");

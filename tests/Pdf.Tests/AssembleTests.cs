@@ -148,6 +148,8 @@ namespace Pdf.Tests
             Assert.Equal(2, Cli.Run(P("missing.pdf"), "merge", P("x.pdf")).Code);
             File.WriteAllText(P("text.pdf"), "not a PDF");
             Assert.Equal(2, Cli.Run(P("text.pdf"), "merge", P("x.pdf")).Code);
+            // An input that ends the arguments is still read as an input.
+            Assert.DoesNotContain("<input.ext> is missing", Cli.Run("-pr", "x", Samples.Pdf(P("a.pdf"))).Err);
         }
 
         [Fact]

@@ -152,6 +152,20 @@ namespace Pdf.Tests
             var pdf = Optimize("optimize-mrc", "-lr", "50", "-rp");
             Assert.Equal("/Form", XObject(pdf, 1).Elements.GetName("/Subtype"));
             Assert.Equal("/Image", XObject(pdf, 0).Elements.GetName("/Subtype"));
+
+            // A fractional resolution reads the same under a locale with a decimal comma.
+            static int BackgroundWidth(PdfDocument pdf) => XObject(pdf, 1).Elements.GetDictionary("/Resources")
+                .Elements.GetDictionary("/XObject").Elements.GetDictionary("/B").Elements.GetInteger("/Width");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(BackgroundWidth(pdf), BackgroundWidth(Optimize("optimize-mrc", "-lr", "50.0", "-rp")));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

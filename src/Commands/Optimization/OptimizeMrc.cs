@@ -90,10 +90,9 @@ namespace PdfTools.Shell.Commands.Optimization
                         {
                             throw new ArgumentException("Required layer resolution parameter <res> is missing.");
                         }
-                        // This uses the current culture, unlike "-lq", so a value like "70.5"
-                        // depends on the system locale. The 1.0 to 10000.0 range in the help text
-                        // is not checked here.
-                        profile.LayerResolutionDPI = Double.Parse(layerResolutionDPI);
+                        // Invariant culture, as for "-lq", keeps "70.5" locale independent. The
+                        // 1.0 to 10000.0 range in the help text is not checked here.
+                        profile.LayerResolutionDPI = Double.Parse(layerResolutionDPI, CultureInfo.InvariantCulture);
                         break;
                     case "-lq":
                         args.Dequeue();

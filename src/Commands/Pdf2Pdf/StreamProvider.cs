@@ -59,12 +59,10 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
         }
 
         /// <summary>
-        /// This disposes the shared static client, which would affect every other instance that
-        /// uses it.
+        /// The client is shared by every instance, so it stays open for later fetches.
         /// </summary>
         public void Dispose()
         {
-            _httpClient.Dispose();
         }
     }
 }

@@ -28,12 +28,12 @@ namespace PdfTools.Shell.Commands.Security
             StateUpdater.CreateOutputPdfs(state, state.InputPdfs.Count);
 
             // Each document gets its own builder so parallel iterations never write to shared
-            // text; a ConcurrentBag gives no order, so documents may print in any order.
-            var signatureFieldInfoList = new ConcurrentBag<StringBuilder>();
+            // text; the array keeps the documents in input order.
+            var signatureFieldInfoList = new StringBuilder[state.InputPdfs.Count];
             Parallel.For(0, state.InputPdfs.Count, i =>
             {
                 var sb = new StringBuilder();
-                signatureFieldInfoList.Add(sb);
+                signatureFieldInfoList[i] = sb;
 
                 // A missing document yields an empty block, which still prints a blank line.
                 var sigs = state.InputPdfs[i].Document?.SignatureFields;

@@ -113,9 +113,8 @@ namespace PdfTools.Shell.Commands.Security
                 using (module)
                 using (session)
                 { 
-                    // This loop runs in parallel whatever the -fp setting is; the flag only sets
-                    // the module property.
-                    Parallel.For(0, state.InputPdfs.Count, i =>
+                    // This loop runs in parallel only when -fp set the module property.
+                    Parallel.For(0, state.InputPdfs.Count, new ParallelOptions { MaxDegreeOfParallelism = module.EnableFullParallelization ? -1 : 1 }, i =>
                     {
                         state.OutputPdfs[i].Document = signer.Process(
                             state.InputPdfs[i].Document,

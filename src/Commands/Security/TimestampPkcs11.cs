@@ -133,9 +133,9 @@ namespace PdfTools.Shell.Commands.Security
             var signer = new Signer();
             signer.Warning += SignerWarningHandler;
 
-            // Every document is stamped in parallel with the same signer and session-bound
-            // configuration; each index writes only its own output slot.
-            Parallel.For(0, state.InputPdfs.Count, i =>
+            // Documents are stamped in parallel with the same signer and session-bound
+            // configuration only when -fp allows it; each index writes only its own output slot.
+            Parallel.For(0, state.InputPdfs.Count, new ParallelOptions { MaxDegreeOfParallelism = pkcsModule.EnableFullParallelization ? -1 : 1 }, i =>
             {
                 state.OutputPdfs[i].Document = signer.AddTimestamp(state.InputPdfs[i].Document, stampConfiguration, state.OutputPdfs[i].Stream, outputOptions);
             });
