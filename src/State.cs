@@ -128,8 +128,16 @@ namespace PdfTools.Shell
             public static PdfDocument Open(string path, string password)
             {
                 var doc = new PdfDocument(path);
-                try { doc.Document = Pdf.Document.Open(doc.Stream, password); }
-                catch { doc.Dispose(); throw; }
+                try
+                {
+                    doc.Document = Pdf.Document.Open(doc.Stream, password);
+                }
+                catch
+                {
+                    // The stream opened above is released when the open fails.
+                    doc.Dispose();
+                    throw;
+                }
                 return doc;
             }
             public static PdfDocument CreateInMemory()
@@ -146,8 +154,16 @@ namespace PdfTools.Shell
             public static ImageDocument Open(string path)
             {
                 var doc = new ImageDocument(path);
-                try { doc.Document = Image.Document.Open(doc.Stream); }
-                catch { doc.Dispose(); throw; }
+                try
+                {
+                    doc.Document = Image.Document.Open(doc.Stream);
+                }
+                catch
+                {
+                    // The stream opened above is released when the open fails.
+                    doc.Dispose();
+                    throw;
+                }
                 return doc;
             }
             public static ImageDocument Create(string path)
