@@ -136,7 +136,7 @@ namespace PdfTools.Shell.Commands.Assemble
 				// Assemble runs inside the using block, before the assembler is disposed.
 				state.OutputPdfs[0].Document = assembler.Assemble();
 			}
-			return 0;
+			return (int)ReturnCode.Success;
 		}
 	}
 }

@@ -190,7 +190,7 @@ namespace PdfTools.Shell.Commands.Assemble
 				}
 			}
 
-			return 0;
+			return (int)ReturnCode.Success;
 		}
 
 		/// <summary>

@@ -136,7 +136,7 @@ namespace PdfTools.Shell.Commands.Image2Pdf
 
             Converter c = new Converter();
             state.OutputPdfs[0].Document = c.ConvertMultiple(state.InImages, state.OutputPdfs[0].Stream, profile, state.OutputOptions);
-            return 0;
+            return (int)ReturnCode.Success;
         }
         #endregion
     }

@@ -184,7 +184,7 @@ namespace PdfTools.Shell.Commands.Optimization
                 state.OutputPdfs[i].Document = optimizer.OptimizeDocument(state.InputPdfs[i].Document, state.OutputPdfs[i].Stream, profile, state.OutputOptions);
             });
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

@@ -203,7 +203,7 @@ namespace PdfTools.Shell.Commands.Optimization
             });
 
             // Failures surface as exceptions, never as a nonzero return.
-            return 0;
+            return (int)ReturnCode.Success;
         }
         #endregion
     }

@@ -40,7 +40,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
 
             System.Console.WriteLine($"Claimed conformance: {state.InputPdfs[0].Document.Conformance}.");
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

@@ -401,7 +401,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
             if (warningsOccurred)
                 return 8;
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

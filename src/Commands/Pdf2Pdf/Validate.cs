@@ -197,7 +197,7 @@ namespace PdfTools.Shell.Commands.Pdf2Pdf
                 return 7;
             }
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

@@ -253,7 +253,7 @@ namespace PdfTools.Shell.Commands.Renderer
             System.Threading.Tasks.Parallel.For(0, state.OutputImages.Count,
                 i => renderer.ConvertDocument(state.InputPdfs[i].Document, state.OutputImages[i][0].Stream, profile));
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

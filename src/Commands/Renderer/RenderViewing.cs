@@ -200,7 +200,7 @@ namespace PdfTools.Shell.Commands.Renderer
                         renderer.ConvertPage(state.InputPdfs[i].Document, state.OutputImages[i][p].Stream, profile, p + 1);
                     }
                 });
-            return 0;
+            return (int)ReturnCode.Success;
         }
     }
 }

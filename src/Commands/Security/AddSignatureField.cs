@@ -77,7 +77,7 @@ namespace PdfTools.Shell.Commands.Security
                     outputOptions);
             });
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
         private (SignatureFieldOptions, OutputOptions) ParseOptions(Queue<string> args)

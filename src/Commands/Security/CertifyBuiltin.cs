@@ -80,7 +80,7 @@ namespace PdfTools.Shell.Commands.Security
                     outputOptions);
             });
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
 

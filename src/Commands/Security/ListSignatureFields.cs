@@ -69,7 +69,7 @@ namespace PdfTools.Shell.Commands.Security
                 Console.WriteLine();
             }
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
         private static void PrintFields(SignatureField field, StringBuilder sb)

@@ -74,7 +74,7 @@ namespace PdfTools.Shell.Commands.Security
                     outputOptions);
             });
 
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
         private (Crypto.Providers.BuiltIn.SignatureConfiguration, OutputOptions)

@@ -104,7 +104,7 @@ namespace PdfTools.Shell.Commands.Security
                         }
                     }
 
-                    return 0;
+                    return (int)ReturnCode.Success;
                 }
             }
         }

@@ -126,7 +126,7 @@ namespace PdfTools.Shell.Commands.Security
             {
                 state.OutputPdfs[i].Document = signer.AddTimestamp(state.InputPdfs[i].Document, stampConfiguration, state.OutputPdfs[i].Stream, outputOptions);
             });
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
         #endregion

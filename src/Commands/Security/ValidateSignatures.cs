@@ -233,7 +233,7 @@ namespace PdfTools.Shell.Commands.Security
                 // Indeterminate results do not count.
                 return 11;
             }
-            return 0;
+            return (int)ReturnCode.Success;
         }
 
         void ValidatorConstraintHandler(object s, ValidatorConstraintEventArgs e, StringBuilder sb)
