@@ -33,7 +33,7 @@ public class Input
 				//For wildcards, add all found paths to list
 				if (path.Contains("*"))
 				{
-					var fullPath = Path.GetDirectoryName(Path.GetFullPath(path)); ;
+					var fullPath = Path.GetDirectoryName(Path.GetFullPath(path));
 					if (fullPath == null)
 						throw new ArgumentException($"Invalid output path {state.OutputPdfs}.");
 

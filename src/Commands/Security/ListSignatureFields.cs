@@ -40,9 +40,9 @@ namespace PdfTools.Shell.Commands.Security
                 {
                     // Only the four known field kinds are printed; any other type is skipped
                     // silently.
-                    foreach (var @field in sigs)
+                    foreach (var field in sigs)
                     {
-                        switch(@field)
+                        switch(field)
                         {
                             case DocumentSignature signature:
                                 Print(signature, sb);
