@@ -102,19 +102,19 @@ namespace PdfTools.Shell.Commands.Renderer
                         {
                             case "-q":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val1))
+                                if (!args.TryDequeue(out var quality))
                                     throw new System.ArgumentException($"Required JPEG compression quality parameter <qual> is missing.");
                                 // int.Parse throws on non-numeric text. The range 1 to 100 given
                                 // in the help text is not checked here.
-                                imgOptions.JpegQuality = int.Parse(val1);
+                                imgOptions.JpegQuality = int.Parse(quality);
                                 break;
                             case "-cs":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val2))
+                                if (!args.TryDequeue(out var colorSpace))
                                     throw new System.ArgumentException($"Required colorspace parameter <cs> is missing.");
                                 // "Blend" is not an enum name, so it is matched first and mapped
                                 // to a null ColorSpace, leaving the colour space open.
-                                if (string.Equals(val2, "Blend", System.StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(colorSpace, "Blend", System.StringComparison.OrdinalIgnoreCase))
                                 {
                                     imgOptions.ColorSpace = null;
                                 }
@@ -122,7 +122,7 @@ namespace PdfTools.Shell.Commands.Renderer
                                 {
                                     // Enum.Parse also accepts numeric strings such as "2", even
                                     // ones outside the defined names.
-                                    imgOptions.ColorSpace = System.Enum.Parse<JpegColorSpace>(val2, true);
+                                    imgOptions.ColorSpace = System.Enum.Parse<JpegColorSpace>(colorSpace, true);
                                 }
 
                                 break;
@@ -144,21 +144,21 @@ namespace PdfTools.Shell.Commands.Renderer
                         {
                             case "-bg":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val1))
+                                if (!args.TryDequeue(out var background))
                                     throw new System.ArgumentException($"Required background parameter <type> is missing.");
-                                imgOptions.Background = System.Enum.Parse<BackgroundType>(val1, true);
+                                imgOptions.Background = System.Enum.Parse<BackgroundType>(background, true);
                                 break;
                             case "-cs":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val2))
+                                if (!args.TryDequeue(out var colorSpace))
                                     throw new System.ArgumentException($"Required colorspace parameter <cs> is missing.");
-                                if (string.Equals(val2, "Blend", System.StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(colorSpace, "Blend", System.StringComparison.OrdinalIgnoreCase))
                                 {
                                     imgOptions.ColorSpace = null;
                                 }
                                 else
                                 {
-                                    imgOptions.ColorSpace = System.Enum.Parse<ColorSpace>(val2, true);
+                                    imgOptions.ColorSpace = System.Enum.Parse<ColorSpace>(colorSpace, true);
                                 }
 
                                 break;
@@ -184,21 +184,21 @@ namespace PdfTools.Shell.Commands.Renderer
                         {
                             case "-bg":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val1))
+                                if (!args.TryDequeue(out var background))
                                     throw new System.ArgumentException($"Required background parameter <type> is missing.");
-                                imgOptions.Background = System.Enum.Parse<BackgroundType>(val1, true);
+                                imgOptions.Background = System.Enum.Parse<BackgroundType>(background, true);
                                 break;
                             case "-cs":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val2))
+                                if (!args.TryDequeue(out var colorSpace))
                                     throw new System.ArgumentException($"Required colorspace parameter <cs> is missing.");
-                                if (string.Equals(val2, "Blend", System.StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(colorSpace, "Blend", System.StringComparison.OrdinalIgnoreCase))
                                 {
                                     imgOptions.ColorSpace = null;
                                 }
                                 else
                                 {
-                                    imgOptions.ColorSpace = System.Enum.Parse<ColorSpace>(val2, true);
+                                    imgOptions.ColorSpace = System.Enum.Parse<ColorSpace>(colorSpace, true);
                                 }
 
                                 break;
@@ -222,19 +222,19 @@ namespace PdfTools.Shell.Commands.Renderer
                         // Unlike in the image-option loops, the option token was already dequeued
                         // by the loop condition, so only its value is dequeued here.
                         case "-ao":
-                            if (!args.TryDequeue(out var val1))
+                            if (!args.TryDequeue(out var annotations))
                                 throw new System.ArgumentException($"Required annotation rendering strategy parameter <strat> is missing.");
-                            profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(val1, true);
+                            profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(annotations, true);
                             break;
                         case "-dr":
-                            if (!args.TryDequeue(out var val2))
+                            if (!args.TryDequeue(out var horizontal))
                                 throw new System.ArgumentException($"Required horizontal parameter <x> is missing.");
-                            if (!args.TryDequeue(out var val3))
+                            if (!args.TryDequeue(out var vertical))
                                 throw new System.ArgumentException($"Required vertical parameter <y> is missing.");
                             // Resolution is set on the existing ImageSectionMapping, so this
                             // command keeps the profile's mapping type. double.Parse uses the
                             // current culture, so the decimal separator depends on locale.
-                            profile.ImageSectionMapping.Resolution = new Resolution(double.Parse(val2), double.Parse(val3));
+                            profile.ImageSectionMapping.Resolution = new Resolution(double.Parse(horizontal), double.Parse(vertical));
                             break;
                         default:
                             throw new System.ArgumentException($"Invalid argument {arg}.");

@@ -56,21 +56,21 @@ namespace PdfTools.Shell.Commands.Renderer
                 switch (arg)
                 {
                     case "-vr":
-                        if (!args.TryDequeue(out var val1))
+                        if (!args.TryDequeue(out var verticalResolution))
                             throw new System.ArgumentException($"Required vertical resolution parameter <res> is missing.");
                         // Names are matched ignoring case. Numeric strings are also accepted by
                         // Enum.Parse.
-                        profile.ImageOptions.VerticalResolution = System.Enum.Parse<FaxVerticalResolution>(val1, true);
+                        profile.ImageOptions.VerticalResolution = System.Enum.Parse<FaxVerticalResolution>(verticalResolution, true);
                         break;
                     case "-c":
-                        if (!args.TryDequeue(out var val2))
+                        if (!args.TryDequeue(out var compression))
                             throw new System.ArgumentException($"Required compression parameter <comp> is missing.");
-                        profile.ImageOptions.Compression = System.Enum.Parse<TiffBitonalCompressionType>(val2, true);
+                        profile.ImageOptions.Compression = System.Enum.Parse<TiffBitonalCompressionType>(compression, true);
                         break;
                     case "-ao":
-                        if (!args.TryDequeue(out var val3))
+                        if (!args.TryDequeue(out var annotations))
                             throw new System.ArgumentException($"Required annotation rendering strategy parameter <strat> is missing.");
-                        profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(val3, true);
+                        profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(annotations, true);
                         break;
                     // Any unknown token aborts the command before any input is opened or any
                     // output is created.

@@ -89,21 +89,21 @@ namespace PdfTools.Shell.Commands.Renderer
                         {
                             case "-q":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val1))
+                                if (!args.TryDequeue(out var quality))
                                     throw new System.ArgumentException($"Required JPEG compression quality parameter <qual> is missing.");
-                                imgOptions.JpegQuality = int.Parse(val1);
+                                imgOptions.JpegQuality = int.Parse(quality);
                                 break;
                             case "-cs":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val2))
+                                if (!args.TryDequeue(out var colorSpace))
                                     throw new System.ArgumentException($"Required colorspace parameter <cs> is missing.");
-                                if (string.Equals(val2, "Blend", System.StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(colorSpace, "Blend", System.StringComparison.OrdinalIgnoreCase))
                                 {
                                     imgOptions.ColorSpace = null;
                                 }
                                 else
                                 {
-                                    imgOptions.ColorSpace = System.Enum.Parse<JpegColorSpace>(val2, true);
+                                    imgOptions.ColorSpace = System.Enum.Parse<JpegColorSpace>(colorSpace, true);
                                 }
 
                                 break;
@@ -131,17 +131,17 @@ namespace PdfTools.Shell.Commands.Renderer
                         {
                             case "-bg":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val1))
+                                if (!args.TryDequeue(out var background))
                                     throw new System.ArgumentException($"Required background parameter <type> is missing.");
-                                imgOptions.Background = System.Enum.Parse<BackgroundType>(val1, true);
+                                imgOptions.Background = System.Enum.Parse<BackgroundType>(background, true);
                                 break;
                             case "-cs":
                                 args.Dequeue();
-                                if (!args.TryDequeue(out var val2))
+                                if (!args.TryDequeue(out var colorSpace))
                                     throw new System.ArgumentException($"Required colorspace parameter <cs> is missing.");
                                 // PNG has no "Blend" choice, so the colour space here can never be
                                 // set to null.
-                                imgOptions.ColorSpace = System.Enum.Parse<PngColorSpace>(val2, true);
+                                imgOptions.ColorSpace = System.Enum.Parse<PngColorSpace>(colorSpace, true);
                                 break;
                             default:
                                 isOption = true;
@@ -158,27 +158,27 @@ namespace PdfTools.Shell.Commands.Renderer
                 switch (arg)
                 {
                     case "-ao":
-                        if (!args.TryDequeue(out var val1))
+                        if (!args.TryDequeue(out var annotations))
                             throw new System.ArgumentException($"Required annotation rendering strategy parameter <strat> is missing.");
-                        profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(val1, true);
+                        profile.ContentOptions.Annotations = System.Enum.Parse<AnnotationOptions>(annotations, true);
                         break;
                     // -dr and -max each replace ImageSectionMapping outright, so when both are
                     // given the last one wins.
                     case "-dr":
-                        if (!args.TryDequeue(out var val2))
+                        if (!args.TryDequeue(out var horizontal))
                             throw new System.ArgumentException($"Required horizontal resolution parameter <x> is missing.");
-                        if (!args.TryDequeue(out var val3))
+                        if (!args.TryDequeue(out var vertical))
                             throw new System.ArgumentException($"Required vertical resolution parameter <y> is missing.");
-                        profile.ImageSectionMapping = new RenderPageAtResolution(new Resolution(double.Parse(val2), double.Parse(val3)));
+                        profile.ImageSectionMapping = new RenderPageAtResolution(new Resolution(double.Parse(horizontal), double.Parse(vertical)));
                         break;
                     case "-max":
-                        if (!args.TryDequeue(out var val4))
+                        if (!args.TryDequeue(out var width))
                             throw new System.ArgumentException($"Required max width in pixels parameter <w> is missing.");
-                        if (!args.TryDequeue(out var val5))
+                        if (!args.TryDequeue(out var height))
                             throw new System.ArgumentException($"Required max height in pixels parameter <h> is missing.");
                         // int.Parse throws on non-integers. Zero or negative sizes are not
                         // rejected here.
-                        profile.ImageSectionMapping = new RenderPageToMaxImageSize(new Geometry.Integer.Size { Width = int.Parse(val4), Height = int.Parse(val5) });
+                        profile.ImageSectionMapping = new RenderPageToMaxImageSize(new Geometry.Integer.Size { Width = int.Parse(width), Height = int.Parse(height) });
                         break;
                     default:
                         throw new System.ArgumentException($"Invalid argument {arg}.");
