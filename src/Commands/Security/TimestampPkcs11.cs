@@ -98,18 +98,18 @@ namespace PdfTools.Shell.Commands.Security
         /// </summary>
         public int Execute(string cmdName, Queue<string> args, State state)
         {
-            if(!args.TryDequeue(out string module))
+            if(!args.TryDequeue(out string modulePath))
             {
                 throw new ArgumentException("Required parameter <module> is missing.");
             }
 
-            using Module pkcsModule = Module.Load(module);
+            using Module module = Module.Load(modulePath);
             if (state.IsVerbose)
             {
-                Console.WriteLine("Successfully initialized module \"" + module + "\".");
+                Console.WriteLine("Successfully initialized module \"" + modulePath + "\".");
             }
 
-            using Session session = CreatePkcs11Session(args, pkcsModule);
+            using Session session = CreatePkcs11Session(args, module);
             if (state.IsVerbose)
             {
                 Console.WriteLine("Successfully created PKCS#11 session.");
@@ -135,7 +135,7 @@ namespace PdfTools.Shell.Commands.Security
 
             // Documents are stamped in parallel with the same signer and session-bound
             // configuration only when -fp allows it; each index writes only its own output slot.
-            Parallel.For(0, state.InputPdfs.Count, new ParallelOptions { MaxDegreeOfParallelism = pkcsModule.EnableFullParallelization ? -1 : 1 }, i =>
+            Parallel.For(0, state.InputPdfs.Count, new ParallelOptions { MaxDegreeOfParallelism = module.EnableFullParallelization ? -1 : 1 }, i =>
             {
                 state.OutputPdfs[i].Document = signer.AddTimestamp(state.InputPdfs[i].Document, stampConfiguration, state.OutputPdfs[i].Stream, outputOptions);
             });
